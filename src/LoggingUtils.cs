@@ -72,6 +72,7 @@ internal static class LoggingUtils {
 
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddSingleton<ISerilogTemplateService, SerilogTemplateService>();
+        builder.Services.AddSingleton<Norrabex.Json.IJsonSerializer, Norrabex.Json.NorrabexJsonSerializer>();
         builder.Services.AddSingleton<IAspNetCoreTransformService, NorrabexAspNetCoreTransformService>();
         builder.Services.AddScoped<IRequestContextService, RequestContextService>();
         builder.Services.AddScoped<ILogEventEnricher, Enrichers.RequestEnricher>();

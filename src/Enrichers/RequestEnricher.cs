@@ -72,7 +72,7 @@ internal class RequestEnricher : ILogEventEnricher
 
     private static LogEventProperty GetProperty(ILogEventPropertyFactory factory, string key, Func<object?> func)
     {
-        return factory.CreateProperty(key, func.Invoke());
+        return factory.CreateProperty(key, func.Invoke(), true);
     }
 
     /// <summary>

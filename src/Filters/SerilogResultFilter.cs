@@ -47,7 +47,7 @@ internal sealed class SerilogResultFilter : IAsyncAlwaysRunResultFilter
             // Properties pushed onto the ambient LogContext are attached to events written later
             // on this async flow, including the entry below.
             LogContext.PushProperty("LogType", "RESPONSE");
-            LogContext.PushProperty("ResponsePayload", response);
+            LogContext.PushProperty("ResponsePayload", response, true);
             LogContext.PushProperty("ResponseStatusCode", code2);
             LogContext.PushProperty("ResponseDuration", time);
             LogContext.PushProperty("ResponseContentType", fun.HttpContext.Response.ContentType);
@@ -88,7 +88,8 @@ internal sealed class SerilogResultFilter : IAsyncAlwaysRunResultFilter
 
     /// <summary>
     /// Results that are not ObjectResult (files, redirects, bare status codes) pass through
-    /// untouched. Each recognised body keeps its original status, with 400 when none was set.
+    /// untouched. Each recognised body keeps its original status; when none was set, an error body
+    /// gets 400 and a MessageResponse 200.
     /// </summary>
     private static async Task<IActionResult> HandleResponseAsync(FilterContext context, IActionResult result)
     {
@@ -116,7 +117,7 @@ internal sealed class SerilogResultFilter : IAsyncAlwaysRunResultFilter
             }
             case MessageResponse response:
             {
-                var code = objectResult.StatusCode ?? 400;
+                var code = objectResult.StatusCode ?? 200;
                 var value = await transform.TransformAsync(context, response);
                 res = Create(code, value);
                 break;
