@@ -25,8 +25,9 @@ internal class RequestEnricher : ILogEventEnricher
     public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
     {
         // A scope is created for each event so that scoped services can be resolved from this
-        // enricher.
-        var services = _provider.CreateScope().ServiceProvider;
+        // enricher, and disposed when the event is enriched.
+        using var scope = _provider.CreateScope();
+        var services = scope.ServiceProvider;
         var context = services.GetService<IRequestContextService>();
 
         // This placeholder is replaced by the context's StartTime further down whenever a request

@@ -22,7 +22,9 @@ internal sealed class SerilogResultFilter : IAsyncAlwaysRunResultFilter
 {
     public async Task OnResultExecutionAsync(ResultExecutingContext context, ResultExecutionDelegate next)
     {
-        // Reads the start time that SerilogExecutionFilter stored before the action ran.
+        // Reads the start time that SerilogExecutionFilter stored before the action ran. When the
+        // action never ran, as when model validation rejects the request, the start is now.
+        context.HttpContext.Items.TryAdd("RequestStartTime", DateTime.Now);
         var start = ConvertUtils.GetDateTime(context.HttpContext.Items["RequestStartTime"]);
 
         // Handle response before calling the next delegate
@@ -130,7 +132,7 @@ internal sealed class SerilogResultFilter : IAsyncAlwaysRunResultFilter
                 var code = objectResult.StatusCode ?? 400;
                 var value = await transform.TransformAsync(context, new ErrorResponse
                 {
-                    Code = $"{objectResult.StatusCode}",
+                    Code = $"{code}",
                     Message = details.Title ?? details.Detail ?? string.Empty
                 });
                 res = Create(code, value);

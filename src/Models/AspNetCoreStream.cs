@@ -1,5 +1,6 @@
 /*
- * Represents a byte array or stream in logs only by its length and the fixed text "<binary>".
+ * Represents a byte array or stream in logs only by its length and the fixed text "<binary>". A
+ * stream that cannot seek has no length to report, so its Length is null.
  */
 namespace Norrabex.Serilog.Models;
 
@@ -12,9 +13,9 @@ internal class AspNetCoreStream
 
     public AspNetCoreStream(Stream stream)
     {
-        Length = stream.Length;
+        Length = stream.CanSeek ? stream.Length : null;
     }
 
     public string Content { get; } = "<binary>";
-    public long Length { get; }
+    public long? Length { get; }
 }

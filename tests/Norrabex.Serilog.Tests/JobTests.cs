@@ -105,10 +105,11 @@ public class JobTests
             await client.GetAsync("/t/secret");
             await client.GetAsync("/t/hidden");
             await client.GetAsync("/plain");
+            await client.PostAsync("/t/users/1", new StringContent("{", null, "application/json"));
         });
 
         var responses = lines.Responses();
-        Assert.Equal(2, responses.Count);
+        Assert.Equal(3, responses.Count);
         Assert.Equal("200", responses[0].Str("http_status_code"));
         Assert.Equal("info", responses[0].Str("log_level"));
         Assert.Equal("ok", responses[0].Str("payload_response"));
@@ -118,6 +119,7 @@ public class JobTests
         Assert.Equal("error", responses[1].Str("log_level"));
         Assert.Equal("TSE1", responses[1].Str("app_code"));
         Assert.Equal("TSE1", responses[1].GetProperty("payload_response").Str("Code"));
+        Assert.InRange(responses[2].GetProperty("duration").GetDouble(), 0, 60_000);
     }
 
     [Fact]
