@@ -31,18 +31,17 @@ internal sealed class SerilogResultFilter : IAsyncAlwaysRunResultFilter
         context.Result = await HandleResponseAsync(context, context.Result);
 
         // Start calling the next delegate
-        var fun = await next();
+        var executed = await next();
         // Reads the result after next(), so the logged payload is the transformed value rather
         // than the action's original one.
-        var (code, response) = GetResponse(fun.Result);
+        var (appCode, response) = GetResponse(executed.Result);
 
-        // Finish
         var stop = DateTime.Now;
         var time = GetElapsedMilliseconds(start, stop);
         // Takes the status from the HTTP response, not the result object, so it reflects what was
         // actually written.
-        var code2 = fun.HttpContext.Response.StatusCode;
-        if (!CheckLogDisabled(fun))
+        var statusCode = executed.HttpContext.Response.StatusCode;
+        if (!CheckLogDisabled(executed))
         {
             var logger = context.HttpContext.RequestServices
                 .GetRequiredService<ILogger>().ForContext<SerilogResultFilter>();
@@ -50,16 +49,16 @@ internal sealed class SerilogResultFilter : IAsyncAlwaysRunResultFilter
             // on this async flow, including the entry below.
             LogContext.PushProperty("LogType", "RESPONSE");
             LogContext.PushProperty("ResponsePayload", response, true);
-            LogContext.PushProperty("ResponseStatusCode", code2);
+            LogContext.PushProperty("ResponseStatusCode", statusCode);
             LogContext.PushProperty("ResponseDuration", time);
-            LogContext.PushProperty("ResponseContentType", fun.HttpContext.Response.ContentType);
-            LogContext.PushProperty("ResponseContentLength", fun.HttpContext.Response.ContentLength ?? 0L);
-            LogContext.PushProperty("ResponseAppCode", code);
+            LogContext.PushProperty("ResponseContentType", executed.HttpContext.Response.ContentType);
+            LogContext.PushProperty("ResponseContentLength", executed.HttpContext.Response.ContentLength ?? 0L);
+            LogContext.PushProperty("ResponseAppCode", appCode);
             // Any status of 400 or above is logged as Error: a 404 becomes Error, while a 302
             // stays Information.
-            var lvl = code2 >= 400 ? LogEventLevel.Error : LogEventLevel.Information;
-            logger.Write(lvl, "[HTTP] {LogType} with status {ResponseStatusCode} in duration {ResponseDuration:0.0000} ms",
-                "response", code2, time);
+            var level = statusCode >= 400 ? LogEventLevel.Error : LogEventLevel.Information;
+            logger.Write(level, "[HTTP] {LogType} with status {ResponseStatusCode} in duration {ResponseDuration:0.0000} ms",
+                "response", statusCode, time);
         }
     }
 
