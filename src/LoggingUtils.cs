@@ -47,11 +47,11 @@ internal static class LoggingUtils {
             // Enrichers and the template service are resolved from one scope created when this
             // callback runs, so those same instances serve every later event.
             var scope = sp.CreateScope();
-            var serviceScope = scope.ServiceProvider;
-            var serilogTemplateService = serviceScope.GetRequiredService<ISerilogTemplateService>();
+            var services = scope.ServiceProvider;
+            var serilogTemplateService = services.GetRequiredService<ISerilogTemplateService>();
             // Enrichers run in the order they are registered below, and the fixed LogType property
             // is added only when no earlier enricher or context property has set it.
-            configuration = serviceScope.GetServices<ILogEventEnricher>()
+            configuration = services.GetServices<ILogEventEnricher>()
                 .Aggregate(configuration, (current, enricher) => current.Enrich.With(enricher))
                 .Enrich.FromLogContext()
                 .Enrich.WithProperty("LogType", "LOGIC")

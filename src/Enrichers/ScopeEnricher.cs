@@ -12,14 +12,14 @@ internal class ScopeEnricher : ILogEventEnricher
 {
     public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
     {
-        var scope = System.Diagnostics.Activity.Current;
-        if (scope == null)
+        var activity = System.Diagnostics.Activity.Current;
+        if (activity == null)
             return;
-        logEvent.AddPropertyIfAbsent(GetProperty(propertyFactory, "TraceId", () => scope.TraceId.ToHexString()));
-        logEvent.AddPropertyIfAbsent(GetProperty(propertyFactory, "SpanId", () => scope.SpanId.ToHexString()));
+        logEvent.AddPropertyIfAbsent(GetProperty(propertyFactory, "TraceId", () => activity.TraceId.ToHexString()));
+        logEvent.AddPropertyIfAbsent(GetProperty(propertyFactory, "SpanId", () => activity.SpanId.ToHexString()));
         logEvent.AddPropertyIfAbsent(GetProperty(propertyFactory, "ParentSpanId",
-            () => scope.ParentSpanId.ToHexString()));
-        logEvent.AddPropertyIfAbsent(GetProperty(propertyFactory, "ParentId", () => scope.ParentId));
+            () => activity.ParentSpanId.ToHexString()));
+        logEvent.AddPropertyIfAbsent(GetProperty(propertyFactory, "ParentId", () => activity.ParentId));
     }
 
     private static LogEventProperty GetProperty(ILogEventPropertyFactory factory, string key, Func<object?> func)

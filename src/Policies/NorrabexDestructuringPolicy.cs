@@ -61,14 +61,14 @@ internal class NorrabexDestructuringPolicy : IDestructuringPolicy {
             case CancellationToken:
                 result = null;
                 return false;
-            case IFormFile stream:
-                result = propertyValueFactory.CreatePropertyValue(new AspNetCoreFile(stream), true);
+            case IFormFile file:
+                result = propertyValueFactory.CreatePropertyValue(new AspNetCoreFile(file), true);
                 return true;
-            case HttpResponseMessage stream:
-                result = propertyValueFactory.CreatePropertyValue(new AspNetCoreResponse(stream), true);
+            case HttpResponseMessage response:
+                result = propertyValueFactory.CreatePropertyValue(new AspNetCoreResponse(response), true);
                 return true;
-            case byte[] stream:
-                result = propertyValueFactory.CreatePropertyValue(new AspNetCoreStream(stream), true);
+            case byte[] buffer:
+                result = propertyValueFactory.CreatePropertyValue(new AspNetCoreStream(buffer), true);
                 return true;
             case Stream stream:
                 result = propertyValueFactory.CreatePropertyValue(new AspNetCoreStream(stream), true);
