@@ -19,12 +19,12 @@ namespace Norrabex.Serilog.Services;
 
 internal class NorrabexAspNetCoreTransformService : IAspNetCoreTransformService {
 
-    private readonly string _service_code;
+    private readonly string _serviceCode;
 
     public NorrabexAspNetCoreTransformService(IConfiguration configuration) {
         // A missing or null setting becomes an empty prefix, so codes change only by any feature
         // code.
-        _service_code = configuration.GetValue<string>("service_code", string.Empty) ?? string.Empty;
+        _serviceCode = configuration.GetValue<string>("service_code", string.Empty) ?? string.Empty;
     }
 
     public async Task<ErrorResponse> TransformAsync(FilterContext context, ErrorResponse response) {
@@ -32,34 +32,34 @@ internal class NorrabexAspNetCoreTransformService : IAspNetCoreTransformService 
         // signature.
         await Task.CompletedTask;
         // Only the first feature code attribute in the endpoint metadata is used.
-        var featCode = context.ActionDescriptor.EndpointMetadata.FirstOrDefault(meta => meta is FeatureCodeAttribute) as FeatureCodeAttribute;
-        if (featCode is not null) {
-            response.Code = _service_code + featCode.Code + response.Code;
+        var featureCode = context.ActionDescriptor.EndpointMetadata.FirstOrDefault(meta => meta is FeatureCodeAttribute) as FeatureCodeAttribute;
+        if (featureCode is not null) {
+            response.Code = _serviceCode + featureCode.Code + response.Code;
             return response;
         }
-        response.Code = _service_code + response.Code;
+        response.Code = _serviceCode + response.Code;
         return response;
     }
 
     public async Task<ValidationResponse> TransformAsync(FilterContext context, ValidationResponse response) {
         await Task.CompletedTask;
-        var featCode = context.ActionDescriptor.EndpointMetadata.FirstOrDefault(meta => meta is FeatureCodeAttribute) as FeatureCodeAttribute;
-        if (featCode is not null) {
-            response.Code = _service_code + featCode.Code + response.Code;
+        var featureCode = context.ActionDescriptor.EndpointMetadata.FirstOrDefault(meta => meta is FeatureCodeAttribute) as FeatureCodeAttribute;
+        if (featureCode is not null) {
+            response.Code = _serviceCode + featureCode.Code + response.Code;
             return response;
         }
-        response.Code = _service_code + response.Code;
+        response.Code = _serviceCode + response.Code;
         return response;
     }
 
     public async Task<MessageResponse> TransformAsync(FilterContext context, MessageResponse response) {
         await Task.CompletedTask;
-        var featCode = context.ActionDescriptor.EndpointMetadata.FirstOrDefault(meta => meta is FeatureCodeAttribute) as FeatureCodeAttribute;
-        if (featCode is not null) {
-            response.Code = _service_code + featCode.Code + response.Code;
+        var featureCode = context.ActionDescriptor.EndpointMetadata.FirstOrDefault(meta => meta is FeatureCodeAttribute) as FeatureCodeAttribute;
+        if (featureCode is not null) {
+            response.Code = _serviceCode + featureCode.Code + response.Code;
             return response;
         }
-        response.Code = _service_code + response.Code;
+        response.Code = _serviceCode + response.Code;
         return response;
     }
 }
