@@ -20,7 +20,7 @@ public class LogCipherAttribute : NorrabexPropertyDestructuringAttribute
         return true;
     }
 
-    private static string FormatMaskedValue(string val)
+    private static string FormatEncryptedValue(string val)
     {
         // Null and empty strings are returned unchanged, so they appear in the log as null or
         // empty.
@@ -34,11 +34,11 @@ public class LogCipherAttribute : NorrabexPropertyDestructuringAttribute
             // A single string is an IEnumerable of char, not of string, so it skips this case and
             // reaches the next one.
             case IEnumerable<string> e:
-                return new SequenceValue(e.Select(s => new ScalarValue(FormatMaskedValue(s))));
+                return new SequenceValue(e.Select(s => new ScalarValue(FormatEncryptedValue(s))));
             case string s:
-                return new ScalarValue(FormatMaskedValue(s));
+                return new ScalarValue(FormatEncryptedValue(s));
             default:
-                return new ScalarValue(FormatMaskedValue(serializer.Serialize(value)));
+                return new ScalarValue(FormatEncryptedValue(serializer.Serialize(value)));
         }
     }
 }

@@ -21,7 +21,7 @@ public class LogMd5Attribute : NorrabexPropertyDestructuringAttribute
         return true;
     }
 
-    private static string FormatMaskedValue(string val)
+    private static string FormatHashedValue(string val)
     {
         return string.IsNullOrEmpty(val) ? val : val.Md5Hashing();
     }
@@ -30,9 +30,9 @@ public class LogMd5Attribute : NorrabexPropertyDestructuringAttribute
     {
         return value switch
         {
-            IEnumerable<string> val => new SequenceValue(val.Select(s => new ScalarValue(FormatMaskedValue(s)))),
-            string val => new ScalarValue(FormatMaskedValue(val)),
-            _ => new ScalarValue(FormatMaskedValue(serializer.Serialize(value)))
+            IEnumerable<string> val => new SequenceValue(val.Select(s => new ScalarValue(FormatHashedValue(s)))),
+            string val => new ScalarValue(FormatHashedValue(val)),
+            _ => new ScalarValue(FormatHashedValue(serializer.Serialize(value)))
         };
     }
 }
