@@ -15,12 +15,12 @@ internal class LoggingResponseMessage
     {
         StatusCode = status;
         Response = value;
-        if (value is MessageResponse)
-            ResponseCode = ((MessageResponse)value).Code;
-        if (value is ErrorResponse)
-            ResponseCode = ((MessageResponse)value).Code;
-        if (value is ValidationResponse)
-            ResponseCode = ((MessageResponse)value).Code;
+        if (value is MessageResponse message)
+            ResponseCode = message.Code;
+        if (value is ErrorResponse error)
+            ResponseCode = error.Code;
+        if (value is ValidationResponse validation)
+            ResponseCode = validation.Code;
     }
 
     public int? StatusCode { get; }

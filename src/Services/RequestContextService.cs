@@ -12,8 +12,6 @@ using Norrabex.Serilog.Services.Abstractions;
 
 using Microsoft.AspNetCore.Http;
 
-using LoggingUtils = Norrabex.Serilog.LoggingUtils;
-
 namespace Norrabex.Serilog.Services;
 
 internal class RequestContextService : IRequestContextService {
