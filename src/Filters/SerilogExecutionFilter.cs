@@ -15,12 +15,12 @@ internal sealed class SerilogExecutionFilter : IAsyncActionFilter
     public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
     {
         var parameters = context.ActionDescriptor.Parameters.Where(CanHandleBinding).Select(x => x.Name).ToList();
-        var items = context.ActionArguments
+        var payload = context.ActionArguments
             .Where(pair => parameters.Contains(pair.Key))
             .ToDictionary(x => x.Key, x => x.Value);
 
         context.HttpContext.Items["RequestStartTime"] = DateTime.Now;
-        context.HttpContext.Items["RequestPayload"] = items;
+        context.HttpContext.Items["RequestPayload"] = payload;
         context.HttpContext.Items["RequestOriginalPath"] =
             context.ActionDescriptor.AttributeRouteInfo?.Template ?? string.Empty;
 
